@@ -98,7 +98,7 @@ namespace QUALAVEX.Mongo.Start
         /// </summary>
         static void ExecuteCommand(string exeFile, string command, bool shellexe)
         {
-            ProcessStartInfo info = new ProcessStartInfo(exeFile, command);
+            ProcessStartInfo info = new ProcessStartInfo(exeFile.Trim('"'), command);
             info.CreateNoWindow = true;
             info.UseShellExecute = shellexe;
             info.RedirectStandardError = true;
