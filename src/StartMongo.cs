@@ -24,22 +24,20 @@ namespace QUALAVEX.Mongo.Start
             // setup.
             try
             {
-                var targetPath = Context.Parameters["commondata"];
-                var filename = targetPath.Split('|')[0];
+                var commonDataDir = Context.Parameters["commondata"].Split('|')[0];
 
 
-                var retPath = Context.Parameters["targetdir"];
                 // Only the text before the first '|' is kept, or the whole value if there is none.
                 // The bat names are appended without a separator, so a target dir of "C:\App\"
                 // gives "C:\App\setup.bat".
-                var instDir = retPath.Split('|')[0];
+                var instDir = Context.Parameters["targetdir"].Split('|')[0];
 
                 var bat = instDir + "setup.bat";
                 var undbat = instDir + "uninstall.bat";
 
 
                 var cmd = "\"" + instDir + "bin\\mongod.exe\"";
-                var arguments = "--install  --bind_ip=127.0.0.1 --serviceName=QUALAVEX.MongoDB --serviceDisplayName=QUALAVEX.MongoDB --dbpath=\"" + filename + "data\" --logpath=\"" + filename + "logs\\mongo.log\"";
+                var arguments = "--install  --bind_ip=127.0.0.1 --serviceName=QUALAVEX.MongoDB --serviceDisplayName=QUALAVEX.MongoDB --dbpath=\"" + commonDataDir + "data\" --logpath=\"" + commonDataDir + "logs\\mongo.log\"";
 
                 //创建文件
                 //两个BAT文件
