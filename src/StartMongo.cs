@@ -94,9 +94,9 @@ namespace QUALAVEX.Mongo.Start
         /// shellexe must stay false because output is redirected. Process.Start throws when shell
         /// execution is combined with redirection.
         /// </summary>
-        static void ExecuteCommand(string exeFile, string command, bool shellexe)
+        static void ExecuteCommand(string exeFile, string arguments, bool shellexe)
         {
-            ProcessStartInfo info = new ProcessStartInfo(exeFile.Trim('"'), command);
+            ProcessStartInfo info = new ProcessStartInfo(exeFile.Trim('"'), arguments);
             info.CreateNoWindow = true;
             info.UseShellExecute = shellexe;
             info.RedirectStandardError = true;
